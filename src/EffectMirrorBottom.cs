@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Controls;
+
+namespace CameraFX
+{
+    /**
+     * Effect: Mirror bottom
+     */
+    public class EffectMirrorBottom : EffectBasic
+    {
+        public EffectMirrorBottom()
+        {
+            this.ImageName = "/images/effect_mirrorbottom.jpg";
+            this.EffectName = "Mirror bottom";
+            this.hasOptions = false;
+        }
+
+        /// <summary>
+        /// Copies the bottom half upward over the top half in mirrored row order. The original top
+        /// half is lost.
+        /// </summary>
+        public override int[] processFrame(int[] img)
+        {
+            int a, r ,g ,b;
+            int pix;
+            int midy = this.height / 2;
+            int w = this.width;
+            int i, j1, j2;
+
+            for (i = 0; i < midy; i++)
+            {
+                j1 = i * width;
+                j2 = (height - (i + 1)) * width;
+                // Row i takes row height-1-i. With an odd height, the middle row is left alone.
+                Array.Copy(img, j2, img, j1, w);
+            }
+            // The mask is applied after mirroring, by output position.
+            if (this.hasAlphaMap)
+            {
+                for (i = 0; i < img.Length; i++)
+                {
+                    pix = img[i];
+                    a = (int)(pix >> 24);
+                    r = (int)((pix & 0xFF0000) >> 16);
+                    g = (int)((pix & 0x00FF00) >> 8);
+                    b = (int)(pix & 0x0000FF);
+
+                    int alpha = this.alphaBuffer[i];
+                    if (alpha < 0x100)
+                    {
+                        r = (r * alpha) >> 8;
+                        g = (g * alpha) >> 8;
+                        b = (b * alpha) >> 8;
+
+                        img[i] = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
+                    }
+                }
+            }
+
+            img.CopyTo(img, 0);
+            return img;
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Controls;
+
+namespace CameraFX
+{
+    /**
+     * Effect: Mirror right
+     */
+    public class EffectMirrorRight : EffectBasic
+    {
+        public EffectMirrorRight()
+        {
+            this.ImageName = "/images/effect_mirrorright.jpg";
+            this.EffectName = "Mirror right";
+            this.hasOptions = false;
+        }
+
+        /// <summary>
+        /// Copies the right half onto the left half in mirrored column order. Left-half pixels are
+        /// overwritten.
+        /// </summary>
+        public override int[] processFrame(int[] img)
+        {
+            int a, r, g, b;
+            int pix;
+            int midx = this.width / 2;
+            int i, j, ind1, ind2;
+            for (i = 0; i < this.height; i++)
+            {
+                for (j = 0; j < midx; j++)
+                {
+                    ind1 = i * width + j;
+                    ind2 = i * width + (this.width - (j + 1));
+                    // The copy happens before masking, so ind1 starts from the unmasked right-side
+                    // pixel.
+                    img[ind1] = img[ind2];
+                    if (this.hasAlphaMap)
+                    {
+                        int alpha = this.alphaBuffer[ind1];
+                        pix = img[ind1];
+                        a = (int)(pix >> 24);
+                        r = (int)((pix & 0xFF0000) >> 16);
+                        g = (int)((pix & 0x00FF00) >> 8);
+                        b = (int)(pix & 0x0000FF);
+
+                        if (alpha < 0x100)
+                        {
+                            r = (r * alpha) >> 8;
+                            g = (g * alpha) >> 8;
+                            b = (b * alpha) >> 8;
+
+                            img[ind1] = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
+                        }
+
+                        // The right-side source is masked after it has been copied, using its own
+                        // mask value.
+                        alpha = this.alphaBuffer[ind2];
+                        pix = img[ind2];
+                        a = (int)(pix >> 24);
+                        r = (int)((pix & 0xFF0000) >> 16);
+                        g = (int)((pix & 0x00FF00) >> 8);
+                        b = (int)(pix & 0x0000FF);
+
+                        if (alpha < 0x100)
+                        {
+                            r = (r * alpha) >> 8;
+                            g = (g * alpha) >> 8;
+                            b = (b * alpha) >> 8;
+
+                            img[ind2] = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
+                        }
+                    }
+                }
+            }
+            img.CopyTo(img, 0);
+            return img;
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace CameraFX
+{
+    public abstract class WebserviceBase
+    {
+        //the delegate event handlers (callback functions)
+        public delegate void BoolEventHandler(bool result);
+        public delegate void StringEventHandler(string str);
+        public delegate void UploadProgressEventHandler(bool started, long total, long progress);
+
+        //delegates that are used to register event handlers for the funciton result events
+        public event BoolEventHandler TockenChecked;
+        public event StringEventHandler OpenWebsite;
+        public event BoolEventHandler AlbumListLoaded;
+        public event StringEventHandler AlbumAdded;
+        public event BoolEventHandler PhotoUploaded;
+        public event UploadProgressEventHandler UploadProgress;
+
+        //a protected method to send out the result event
+        protected void _TockenChecked(bool res) { TockenChecked(res); }
+        protected void _AlbumListLoaded(bool res) { AlbumListLoaded(res); }
+        protected void _PhotoUploaded(bool res) { PhotoUploaded(res); }
+        protected void _OpenWebsite(string res) { OpenWebsite(res); }
+        protected void _AlbumAdded(string res) { AlbumAdded(res); }
+        protected void _UploadProgress(bool started, long total, long progress) { UploadProgress(started, total, progress); }
+
+        //the boundary string must be the same for all varibles and the file upload
+        protected string boundary = "----------------------------" + DateTime.Now.Ticks.ToString("x");
+
+        //service functionws that have to be implemented by the derived classes
+        public abstract void checkToken();
+        public abstract void loadTokenFromServer();
+
+        public abstract void LoadAlbumList();
+        public abstract void AddAlbum(string name);
+
+        public abstract void UploadPhoto(string fn, string albumId, string msg);
+
+        public List<StringTupple> m_albumList { get; set; }
+
+        //generates an MD5 sum of random bytes. this is used to generate some kind of sessions ID that must not be the same for each user
+        public static string getSid()
+        {
+            var random = new RNGCryptoServiceProvider();
+            int b = 100;
+            byte[] data = new byte[b];
+            random.GetBytes(data);
+
+            // BitConverter writes each hash byte as two uppercase hex digits separated by dashes.
+            // Removing the dashes leaves one continuous hex string.
+            string sid = BitConverter.ToString(MD5Core.GetHash(data)).Replace("-", string.Empty);
+
+            return sid;
+        }
+
+        public static String ByteToString(byte[] buffer)
+        {
+            StringBuilder MD5String = new StringBuilder();
+            foreach (byte b in buffer)
+            {
+                // No zero padding: {0x0A, 0xFF} gives "%a%ff", so the output length varies with
+                // the byte values.
+                MD5String.AppendFormat("%{0:x}", b);
+            }
+            return MD5String.ToString();
+        }
+
+        //for converting a string into an array of 8 bit ASCII code bytes
+        public static byte[] StringToAscii(string s)
+        {
+            byte[] retval = new byte[s.Length];
+            for (int ix = 0; ix < s.Length; ++ix)
+            {
+                char ch = s[ix];
+                // One byte per char, so the result length equals s.Length. Anything above 0x7F,
+                // including each half of a surrogate pair, becomes '?'. A null s throws.
+                if (ch <= 0x7f) retval[ix] = (byte)ch;
+                else retval[ix] = (byte)'?';
+            }
+            return retval;
+        }
+    }
+
+    //a small class to list id/name tuples
+    public class StringTupple
+    {
+        /// <summary>
+        /// The arguments are name first, then id.
+        /// </summary>
+        public StringTupple(string name, string id)
+        {
+            this.name = name;
+            this.id = id;
+        }
+        public string name { get; set; }
+        public string id { get; set; }
+    }
+}
