@@ -6,7 +6,7 @@ namespace CameraFX
     /// <summary>
     /// Interface for Effects
     /// </summary>
-    public class EffectBasic
+    public partial class EffectBasic
     {
         /// <summary>
         /// Cleared by the offset filters right after they rebuild the offset buffer; setting it
@@ -65,6 +65,10 @@ namespace CameraFX
             imageBuffer = null;
             alphaBuffer = null;
             offsetBuffer = null;
+            brightnessBuffer = null;
+            redBuffer = null;
+            greenBuffer = null;
+            blueBuffer = null;
 
             alphaMap = null;
             hasAlphaMap = false;
@@ -85,6 +89,13 @@ namespace CameraFX
             imageBuffer = new int[w * h];
             alphaBuffer = new byte[w * h];
             offsetBuffer = new short[w * h * 2];
+
+            numPixels = w * h;
+            numBytes = numPixels * 4;
+            brightnessBuffer = new byte[numPixels];
+            redBuffer = new short[numPixels];
+            greenBuffer = new short[numPixels];
+            blueBuffer = new short[numPixels];
 
             // Re-applies the stored mask at the new size, because alphaBuffer has just been
             // replaced by a zeroed array.
@@ -149,9 +160,13 @@ namespace CameraFX
                     alphaBuffer[p] = (byte)((img.Pixels[p] & 0x00FF0000) >> 16);
                 }
             }
+            else
+            {
+                this.alphaMap = null;
+            }
 
-            // A null mask turns the masking off, but the last alphaMap and alphaBuffer contents
-            // are left in place.
+            // A null mask turns the masking off and forgets the stored mask, so setDimension does
+            // not bring it back.
             hasAlphaMap = (alphamap != null);
         }
 

@@ -63,7 +63,7 @@ namespace CameraFX
 
                     double sinValue = Math.Sin(angle);
                     yPos = halfHeight + rFinal * sinValue;
-                    if (yPos > 0 && yPos < h && xPos > 0 && xPos < lineLength)
+                    if (yPos > 0 && yPos < h && xPos > 0 && xPos < w)
                     {
                         this.offsetBuffer[index + 1] = (short)yPos;//y
                     }

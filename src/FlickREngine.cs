@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Threading;
 using System.Windows.Threading;
-using Coding4Fun.Phone.Controls;
 using Newtonsoft.Json.Linq;
 
 namespace CameraFX {
