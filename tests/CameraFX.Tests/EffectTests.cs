@@ -85,7 +85,7 @@ public class EffectTests : PhoneTest
     [Fact]
     public void SelectingAnEffectChangesTheViewfinderFrames()
     {
-        phone.Start();
+        Start();
         UntilPixel(320, 240, Scene(320, 240), "frames without effect");
         phone.Select("effectListbox", "Blue only");
         UntilPixel(320, 240, Scene(320, 240) & unchecked((int)0xFF0000FF), "blue-only frames");

@@ -19,7 +19,7 @@ public class MaskFlashResolutionTests : PhoneTest
     [Fact]
     public void MaskReachesTheFramesAndStaysAcrossEffectsUntilNone()
     {
-        phone.Start();
+        Start();
         phone.AppBar("Masks");
         Assert.Contains("app bar: Effects,", phone.Print());
         phone.Select("framesListbox", "Lomo");
@@ -48,15 +48,13 @@ public class MaskFlashResolutionTests : PhoneTest
     [Fact]
     public void FlashChoiceReachesTheCameraAndSurvivesARestart()
     {
-        phone.Start();
-        UntilPixel(0, 0, Scene(0, 0), "the camera running");
+        Start();
         phone.AppBar("Flash");
         Assert.Equal(new[] { "Auto", "On", "Off" }, Element<ListBox>("listBoxSelection").Items.Cast<FlashModeEntry>().Select(f => f.name));
         Assert.Equal("0 Auto", Selected());
         phone.Tap("listBoxSelection", "Off");
         Assert.Equal(Visibility.Collapsed, phone.Get(() => phone.Page.FindName("listBoxSelection") as ListBox).Visibility);
         Restart();
-        UntilPixel(0, 0, Scene(0, 0), "the camera running");
         phone.AppBar("Flash");
         Assert.Equal("2 Off", Selected());
     }
@@ -64,13 +62,11 @@ public class MaskFlashResolutionTests : PhoneTest
     [Fact]
     public void ResolutionChoiceIsKeptAcrossARestart()
     {
-        phone.Start();
-        UntilPixel(0, 0, Scene(0, 0), "the camera running");
+        Start();
         phone.AppBar("Resolution");
         Assert.Equal("0 640 x 480", Selected());
         phone.Tap("listBoxSelection", "1280 x 960");
         Restart();
-        UntilPixel(0, 0, Scene(0, 0), "the camera running");
         phone.AppBar("Resolution");
         Assert.Equal("2 1280 x 960", Selected());
     }
@@ -78,8 +74,7 @@ public class MaskFlashResolutionTests : PhoneTest
     [Fact]
     public void BackKeyClosesAnOpenListInsteadOfLeaving()
     {
-        phone.Start();
-        UntilPixel(0, 0, Scene(0, 0), "the camera running");
+        Start();
         phone.AppBar("Resolution");
         phone.Back();
         Assert.DoesNotContain("list listBoxSelection", phone.Print());

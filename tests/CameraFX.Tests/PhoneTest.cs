@@ -25,11 +25,18 @@ public abstract class PhoneTest : IDisposable
         if (phone.Page != null) phone.Quit();
     }
 
+    /// <summary>Starts the app and waits for the viewfinder to run, as a user would before doing more.</summary>
+    protected void Start()
+    {
+        phone.Start();
+        Until(() => Pixel(320, 240) != 0, "the viewfinder running");
+    }
+
     protected void Restart()
     {
         phone.Quit();
         phone = new Phone();
-        phone.Start();
+        Start();
     }
 
     protected static void Until(Func<bool> condition, string what, int seconds = 10)

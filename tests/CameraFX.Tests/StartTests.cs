@@ -7,7 +7,7 @@ public class StartTests : PhoneTest
     [Fact]
     public void StartShowsTheSceneThroughTheSelectedEffect()
     {
-        phone.Start();
+        Start();
         Assert.Equal("MainPage", phone.Page.GetType().Name);
         Assert.Equal(36, Element<ListBox>("effectListbox").Items.Count);
         UntilPixel(320, 240, Scene(320, 240), "a frame of the scene in effectImage");
@@ -17,7 +17,7 @@ public class StartTests : PhoneTest
     [Fact]
     public void ChosenEffectSurvivesARestart()
     {
-        phone.Start();
+        Start();
         phone.Select("effectListbox", "Negative");
         Restart();
         Assert.Equal(24, Element<ListBox>("effectListbox").SelectedIndex);
@@ -27,7 +27,7 @@ public class StartTests : PhoneTest
     [Fact]
     public void XamlEventAttributeReachesItsHandler()
     {
-        phone.Start();
+        Start();
         phone.AppBar("Info");
         Until(() => System.Windows.MessageBox.Showing != null, "the about box");
         Assert.Contains("CameraFX 1.0", System.Windows.MessageBox.Showing);
