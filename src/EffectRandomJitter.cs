@@ -161,9 +161,9 @@ namespace CameraFX
                     index = j * lineLength + i;
                     int absi = i / 2;
 
-                    // The cast to int can yield negative numbers, and % then returns a negative
-                    // remainder. With degree 5, x can reach -6.
-                    x = (int)fastRandNumber() % degree - spread;
+                    // The remainder is taken of the unsigned number, so it runs 0..degree-1 and x
+                    // runs -spread..degree-1-spread. With degree 5, x is -2..2.
+                    x = (int)(fastRandNumber() % degree) - spread;
                     // Offsets that would leave the row are replaced by 0, so the pixel samples
                     // itself.
                     if (absi + x > 0 && absi + x < w)
@@ -175,7 +175,7 @@ namespace CameraFX
                         this.offsetBuffer[index] = 0;
                     }
 
-                    y = (int)fastRandNumber() % degree - spread;
+                    y = (int)(fastRandNumber() % degree) - spread;
                     // The same rule applies vertically: jumps outside rows 1..h-1 become 0.
                     if (j + y > 0 && j + y < h)
                     {
