@@ -124,11 +124,7 @@ namespace Example
 
         public void Back() => Run(() => App.RootFrame.PressBackKey());
 
-        public void Answer(bool ok)
-        {
-            if (MessageBox.Showing == null) throw new InvalidOperationException("no message box shown");
-            MessageBox.Answer(ok ? MessageBoxResult.OK : MessageBoxResult.Cancel);
-        }
+        public void Answer(bool ok) => MessageBox.Answer(ok ? MessageBoxResult.OK : MessageBoxResult.Cancel);
 
         /// <summary>The bitmap the page shows (the viewfinder on MainPage, the photo on the preview page).</summary>
         public WriteableBitmap Image() => Get(() => Elements().OfType<Image>().Select(i => i.Source).OfType<WriteableBitmap>().FirstOrDefault());

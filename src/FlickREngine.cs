@@ -243,9 +243,8 @@ namespace CameraFX {
 					// The secret ends at the second '&'; index2 counts from one before that '&',
 					// which the -1 in the length makes up for.
 					m_secret			= respStr.Substring(index+"&oauth_token_secret=".Length, index2-(index+"&oauth_token_secret=".Length-1));
-					// The start is placed one character past the end of "&user_nsid=", so the
-					// first character of the value is skipped before it is URL-decoded.
-					int tmp2			= respStr.IndexOf("&user_nsid=")+"&user_nsid=".Length + 1;
+					// The value starts right after "&user_nsid=" and is URL-decoded.
+					int tmp2			= respStr.IndexOf("&user_nsid=")+"&user_nsid=".Length;
 					int tmp3			= respStr.IndexOf("&username=");
 					m_userId = HttpUtility.UrlDecode(respStr.Substring(tmp2, tmp3-tmp2));
 				}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -41,6 +42,26 @@ namespace CameraFX
         public abstract void UploadPhoto(string fn, string albumId, string msg);
 
         public List<StringTupple> m_albumList { get; set; }
+
+        //writes a body built in memory to the request stream in 4096-byte steps, reporting the progress
+        protected void writeWithProgress(MemoryStream body, Stream stream)
+        {
+            body.Position = 0;
+            _UploadProgress(true, body.Length, 0);
+
+            byte[] buffer = new byte[4096];
+            int read = 0;
+            int totalBytes = 0;
+            while ((read = body.Read(buffer, 0, buffer.Length)) != 0)
+            {
+                totalBytes += read;
+                _UploadProgress(false, body.Length, totalBytes);
+                stream.Write(buffer, 0, read);
+            }
+
+            body.Close();
+            stream.Close();
+        }
 
         //generates an MD5 sum of random bytes. this is used to generate some kind of sessions ID that must not be the same for each user
         public static string getSid()

@@ -129,6 +129,7 @@ namespace System.Windows
         public Application()
         {
             Current = this;
+            System.Net.WebRouting.Register();
             // The theme resources the phone provides (dark theme).
             Resources["PhoneBackgroundColor"] = Colors.Black;
             Resources["PhoneForegroundBrush"] = new SolidColorBrush(Colors.White);
@@ -172,7 +173,8 @@ namespace System.Windows
     /// <summary>Prints caption and text and blocks until the host answers.</summary>
     public static class MessageBox
     {
-        static readonly BlockingCollection<MessageBoxResult> answers = new BlockingCollection<MessageBoxResult>();
+        static readonly object gate = new object();
+        static MessageBoxResult? answer;
 
         /// <summary>Caption and text of the box on screen, null when none is.</summary>
         public static string Showing { get; private set; }
@@ -181,14 +183,26 @@ namespace System.Windows
         {
             Console.WriteLine("message box [" + caption + "] " + messageBoxText.Replace("\n", " ") +
                 (button == MessageBoxButton.OK ? "  (OK)" : "  (OK/Cancel)"));
-            Showing = caption + ": " + messageBoxText;
-            var result = answers.Take();
-            Showing = null;
-            return button == MessageBoxButton.OK ? MessageBoxResult.OK : result;
+            lock (gate)
+            {
+                answer = null;
+                Showing = caption + ": " + messageBoxText;
+                while (answer == null) Monitor.Wait(gate);
+                return button == MessageBoxButton.OK ? MessageBoxResult.OK : answer.Value;
+            }
         }
 
         /// <summary>Host input: the button pressed in the box on screen.</summary>
-        public static void Answer(MessageBoxResult result) => answers.Add(result);
+        public static void Answer(MessageBoxResult result)
+        {
+            lock (gate)
+            {
+                if (Showing == null) throw new InvalidOperationException("no message box shown");
+                Showing = null;
+                answer = result;
+                Monitor.PulseAll(gate);
+            }
+        }
     }
 }
 

@@ -21,7 +21,8 @@ public abstract class PhoneTest : IDisposable
 
     public virtual void Dispose()
     {
-        if (System.Windows.MessageBox.Showing != null) phone.Answer(false);
+        // A message box left open would hold the UI thread the next test runs on.
+        while (System.Windows.MessageBox.Showing != null) phone.Answer(false);
         if (phone.Page != null) phone.Quit();
     }
 
