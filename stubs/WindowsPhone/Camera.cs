@@ -14,9 +14,8 @@ namespace Microsoft.Devices
 
     public class CameraOperationCompletedEventArgs : EventArgs
     {
-        public CameraOperationCompletedEventArgs(bool succeeded, Exception exception) { Succeeded = succeeded; Exception = exception; }
+        public CameraOperationCompletedEventArgs(bool succeeded) { Succeeded = succeeded; }
         public bool Succeeded { get; }
-        public Exception Exception { get; }
     }
 
     public class ContentReadyEventArgs : EventArgs
@@ -67,7 +66,7 @@ namespace Microsoft.Devices
 
         public bool IsFlashModeSupported(FlashMode mode) => mode != FlashMode.RedEyeReduction;
 
-        internal void Start() => OnCameraThread(() => Initialized?.Invoke(this, new CameraOperationCompletedEventArgs(true, null)));
+        internal void Start() => OnCameraThread(() => Initialized?.Invoke(this, new CameraOperationCompletedEventArgs(true)));
 
         /// <summary>The scene at preview size as opaque ARGB, paced like a sensor (about 30 frames a second).</summary>
         public void GetPreviewBufferArgb32(int[] pixelData)
@@ -91,11 +90,11 @@ namespace Microsoft.Devices
                 Codec.EncodeJpeg(Shot(size), (int)size.Width, (int)size.Height, jpeg, 95);
                 jpeg.Position = 0;
                 CaptureImageAvailable?.Invoke(this, new ContentReadyEventArgs(jpeg));
-                CaptureCompleted?.Invoke(this, new CameraOperationCompletedEventArgs(true, null));
+                CaptureCompleted?.Invoke(this, new CameraOperationCompletedEventArgs(true));
             });
         }
 
-        public void Focus() => OnCameraThread(() => AutoFocusCompleted?.Invoke(this, new CameraOperationCompletedEventArgs(true, null)));
+        public void Focus() => OnCameraThread(() => AutoFocusCompleted?.Invoke(this, new CameraOperationCompletedEventArgs(true)));
         public void CancelFocus() { }
         public void Dispose() => disposed = true;
 

@@ -129,12 +129,7 @@ namespace System.Windows.Controls
 
     public class ProgressBar : RangeBase { }
 
-    public class SelectionChangedEventArgs : RoutedEventArgs
-    {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems) { RemovedItems = removedItems; AddedItems = addedItems; }
-        public IList RemovedItems { get; }
-        public IList AddedItems { get; }
-    }
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 
     /// <summary>
@@ -161,10 +156,8 @@ namespace System.Windows.Controls
             {
                 if (value < -1 || value >= Items.Count) throw new ArgumentOutOfRangeException(nameof(value));
                 if (value == selectedIndex) return;
-                object old = SelectedItem;
                 selectedIndex = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(
-                    old == null ? new object[0] : new[] { old }, value < 0 ? new object[0] : new[] { SelectedItem }));
+                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs());
             }
         }
         public event SelectionChangedEventHandler SelectionChanged;

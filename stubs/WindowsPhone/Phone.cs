@@ -15,9 +15,8 @@ namespace System.Windows.Navigation
 {
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(Uri uri, object content) { Uri = uri; Content = content; }
+        public NavigationEventArgs(Uri uri) { Uri = uri; }
         public Uri Uri { get; }
-        public object Content { get; }
     }
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
 
@@ -26,7 +25,6 @@ namespace System.Windows.Navigation
         public NavigationFailedEventArgs(Uri uri, Exception exception) { Uri = uri; Exception = exception; }
         public Uri Uri { get; }
         public Exception Exception { get; }
-        public bool Handled { get; set; }
     }
     public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
 
@@ -95,7 +93,7 @@ namespace Microsoft.Phone.Controls
                 page.NavigationService = new NavigationService(this);
                 if (Content is PhoneApplicationPage old)
                 {
-                    old.NavigatedFrom(new NavigationEventArgs(source, page));
+                    old.NavigatedFrom(new NavigationEventArgs(source));
                     backStack.Push(old);
                 }
                 Show(page);
@@ -108,7 +106,7 @@ namespace Microsoft.Phone.Controls
             Dispatcher.BeginInvoke(() =>
             {
                 var page = backStack.Pop();
-                ((PhoneApplicationPage)Content).NavigatedFrom(new NavigationEventArgs(page.uri, page));
+                ((PhoneApplicationPage)Content).NavigatedFrom(new NavigationEventArgs(page.uri));
                 Show(page);
             });
         }
@@ -117,7 +115,7 @@ namespace Microsoft.Phone.Controls
         {
             Content = page;
             Console.WriteLine("navigated to " + page.uri);
-            var e = new NavigationEventArgs(page.uri, page);
+            var e = new NavigationEventArgs(page.uri);
             page.NavigatedTo(e);
             Navigated?.Invoke(this, e);
             page.RaiseLoaded();
@@ -140,7 +138,7 @@ namespace Microsoft.Phone.Controls
         public void Close()
         {
             if (Content is PhoneApplicationPage page)
-                page.NavigatedFrom(new NavigationEventArgs(null, null));
+                page.NavigatedFrom(new NavigationEventArgs(null));
             Content = null;
             PhoneApplicationService.Current?.RaiseClosing();
             Console.WriteLine("app closed");

@@ -121,7 +121,6 @@ namespace System.Windows
     {
         public ApplicationUnhandledExceptionEventArgs(Exception e) { ExceptionObject = e; }
         public Exception ExceptionObject { get; }
-        public bool Handled { get; set; }
     }
 
     public class Application
@@ -157,10 +156,8 @@ namespace System.Windows
 
         internal void RaiseUnhandledException(Exception e)
         {
-            var args = new ApplicationUnhandledExceptionEventArgs(e);
-            UnhandledException?.Invoke(this, args);
-            if (!args.Handled)
-                Console.WriteLine("unhandled exception: " + e);
+            Console.WriteLine("unhandled exception: " + e);
+            UnhandledException?.Invoke(this, new ApplicationUnhandledExceptionEventArgs(e));
         }
     }
 
