@@ -259,17 +259,66 @@ public static class OAuth1
         return Convert.ToBase64String(HMACSHA1.HashData(key, Encoding.UTF8.GetBytes(baseString))) == signature;
     }
 
-    /// <summary>
-    /// The request's OAuth header when it is signed by the app (its key and secret) for the method
-    /// and url, over the header's parameters, the query and the form fields; null otherwise.
-    /// tokenSecret gives the secret of the header's token (null for none), or null to refuse it.
-    /// </summary>
-    public static Dictionary<string, string> Check(Request r, string authorization, string method, string url, string key, string secret, Func<string, string> tokenSecret)
+    /// <summary>The parameters a request signs besides the header's: the query and the form fields.</summary>
+    public static IEnumerable<KeyValuePair<string, string>> Signed(Request r) => r.Query.Concat(r.Form);
+}
+
+/// <summary>
+/// An OAuth 1.0a provider's sign-in for one registered app, as FlickR and Twitter keep it: request
+/// tokens, the sign-in page that verifies one, and the access tokens traded for it.
+/// </summary>
+public sealed class OAuth1Tokens
+{
+    readonly string key, secret;
+    readonly Dictionary<string, (string secret, string callback, string verifier)> requestTokens = new();
+    readonly Dictionary<string, string> accessTokens = new();
+
+    public OAuth1Tokens(string key, string secret) { this.key = key; this.secret = secret; }
+
+    /// <summary>The header when the app signed it with the secret of the token it names (tokenSecret gives it, null to refuse).</summary>
+    Dictionary<string, string> Check(string authorization, string method, string url, IEnumerable<KeyValuePair<string, string>> others, Func<string, string> tokenSecret)
     {
-        var header = Header(authorization);
+        var header = OAuth1.Header(authorization);
         string token = header.GetValueOrDefault("oauth_token");
         string tokenSecretValue = tokenSecret(string.IsNullOrEmpty(token) ? null : token);
         return header.GetValueOrDefault("oauth_consumer_key") == key && tokenSecretValue != null
-            && Verify(method, url, header, r.Query.Concat(r.Form), secret, tokenSecretValue) ? header : null;
+            && OAuth1.Verify(method, url, header, others, secret, tokenSecretValue) ? header : null;
+    }
+
+    /// <summary>The header of a call the app signed with an access token; null otherwise.</summary>
+    public Dictionary<string, string> Signed(string authorization, string method, string url, IEnumerable<KeyValuePair<string, string>> others) =>
+        Check(authorization, method, url, others, t => t == null ? null : accessTokens.GetValueOrDefault(t));
+
+    public bool Known(string token) => token != null && accessTokens.ContainsKey(token);
+
+    /// <summary>A new request token and secret for a request signed without a token and naming its callback; null when refused.</summary>
+    public (string token, string secret)? RequestToken(Request r, string url)
+    {
+        var header = Check(r.Headers["Authorization"], r.Method, url, OAuth1.Signed(r), t => t == null ? "" : null);
+        if (header == null || !header.ContainsKey("oauth_callback")) return null;
+        string token = Server.NewId(), tokenSecret = Server.NewId();
+        requestTokens[token] = (tokenSecret, header["oauth_callback"], null);
+        return (token, tokenSecret);
+    }
+
+    /// <summary>The sign-in page: the user signs in at once and is sent to the callback with the token and a verifier.</summary>
+    public Response Authorize(Request r)
+    {
+        string token = r["oauth_token"] ?? "";
+        if (!requestTokens.TryGetValue(token, out var request)) return Response.Text(400, "oauth_problem=token_rejected");
+        string verifier = Server.NewId();
+        requestTokens[token] = request with { verifier = verifier };
+        return Response.Redirect(Server.With(request.callback, "oauth_token=" + token + "&oauth_verifier=" + verifier));
+    }
+
+    /// <summary>A new access token and secret for a request signed with a request token and carrying its verifier; null when refused.</summary>
+    public (string token, string secret)? AccessToken(Request r, string url)
+    {
+        var header = Check(r.Headers["Authorization"], r.Method, url, OAuth1.Signed(r), t => t != null && requestTokens.TryGetValue(t, out var q) ? q.secret : null);
+        if (header == null || requestTokens[header["oauth_token"]].verifier != header.GetValueOrDefault("oauth_verifier")) return null;
+        requestTokens.Remove(header["oauth_token"]);
+        string token = Server.NewId(), tokenSecret = Server.NewId();
+        accessTokens[token] = tokenSecret;
+        return (token, tokenSecret);
     }
 }

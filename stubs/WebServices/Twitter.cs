@@ -8,8 +8,7 @@ public sealed class Twitter
     const string Key = "YOUR_TWITTER_CONSUMER_KEY", Secret = "YOUR_TWITTER_CONSUMER_SECRET";
     const string VerifyCredentials = "https://api.twitter.com/1.1/account/verify_credentials.json";
     readonly Server server;
-    readonly Dictionary<string, (string secret, string callback, string verifier)> requestTokens = new();
-    readonly Dictionary<string, string> accessTokens = new();
+    readonly OAuth1Tokens tokens = new(Key, Secret);
 
     public Twitter(Server server) { this.server = server; }
 
@@ -21,12 +20,6 @@ public sealed class Twitter
 
     static Response Unauthorized() => Response.Json(401, new { errors = new[] { new { code = 32, message = "Could not authenticate you." } } });
 
-    /// <summary>The OAuth header when the app signed it; see OAuth1.Check.</summary>
-    static Dictionary<string, string> Signed(Request r, string authorization, string method, string url, Func<string, string> tokenSecret) =>
-        OAuth1.Check(r, authorization, method, url, Key, Secret, tokenSecret);
-
-    string AccessSecret(string token) => token == null ? null : accessTokens.GetValueOrDefault(token);
-
     /// <summary>api.twitter.com: sign-in, verify_credentials and statuses/update.</summary>
     public Response Api(Request r)
     {
@@ -36,34 +29,20 @@ public sealed class Twitter
             switch (r.Path)
             {
                 case "/oauth/request_token":
-                {
-                    var header = Signed(r, authorization, r.Method, url, t => t == null ? "" : null);
-                    if (header == null || !header.ContainsKey("oauth_callback")) return Unauthorized();
-                    string token = Server.NewId(), secret = Server.NewId();
-                    requestTokens[token] = (secret, header["oauth_callback"], null);
-                    return Response.Text(200, "oauth_token=" + token + "&oauth_token_secret=" + secret + "&oauth_callback_confirmed=true");
-                }
+                    return tokens.RequestToken(r, url) is var (token, secret)
+                        ? Response.Text(200, "oauth_token=" + token + "&oauth_token_secret=" + secret + "&oauth_callback_confirmed=true")
+                        : Unauthorized();
                 case "/oauth/authorize":
-                {
-                    if (!requestTokens.TryGetValue(r["oauth_token"] ?? "", out var request)) return Response.Text(400, "Invalid request token.");
-                    string verifier = Server.NewId();
-                    requestTokens[r["oauth_token"]] = request with { verifier = verifier };
-                    return Response.Redirect(Server.With(request.callback, "oauth_token=" + r["oauth_token"] + "&oauth_verifier=" + verifier));
-                }
+                    return tokens.Authorize(r);
                 case "/oauth/access_token":
-                {
-                    var header = Signed(r, authorization, r.Method, url, t => t != null && requestTokens.TryGetValue(t, out var q) ? q.secret : null);
-                    if (header == null || requestTokens[header["oauth_token"]].verifier != header.GetValueOrDefault("oauth_verifier")) return Unauthorized();
-                    requestTokens.Remove(header["oauth_token"]);
-                    string token = "100001-" + Server.NewId(), secret = Server.NewId();
-                    accessTokens[token] = secret;
-                    return Response.Text(200, "oauth_token=" + token + "&oauth_token_secret=" + secret + "&user_id=100001&screen_name=janedoe");
-                }
+                    return tokens.AccessToken(r, url) is var (accessToken, accessSecret)
+                        ? Response.Text(200, "oauth_token=" + accessToken + "&oauth_token_secret=" + accessSecret + "&user_id=100001&screen_name=janedoe")
+                        : Unauthorized();
                 case "/1.1/account/verify_credentials.json":
-                    return Signed(r, authorization, r.Method, url, AccessSecret) != null
+                    return tokens.Signed(authorization, r.Method, url, OAuth1.Signed(r)) != null
                         ? Response.Json(200, new { id = 100001, screen_name = "janedoe", name = "Jane Doe" }) : Unauthorized();
                 case "/1.1/statuses/update.json":
-                    if (Signed(r, authorization, r.Method, url, AccessSecret) == null) return Unauthorized();
+                    if (tokens.Signed(authorization, r.Method, url, OAuth1.Signed(r)) == null) return Unauthorized();
                     if (string.IsNullOrEmpty(r["status"])) return Response.Json(403, new { errors = new[] { new { code = 170, message = "Missing required parameter: status." } } });
                     Tweets.Add(r["status"]);
                     Console.WriteLine("web: tweeted " + r["status"]);
@@ -81,7 +60,7 @@ public sealed class Twitter
         {
             if (r["key"] != ApiKey) return Response.Json(401, new { errors = new[] { new { code = 401, message = "Invalid API key" } } });
             if (r.Headers["X-Auth-Service-Provider"] != VerifyCredentials
-                || Signed(new Request(), r.Headers["X-Verify-Credentials-Authorization"], "GET", VerifyCredentials, AccessSecret) == null)
+                || tokens.Signed(r.Headers["X-Verify-Credentials-Authorization"], "GET", VerifyCredentials, new Dictionary<string, string>()) == null)
                 return Response.Json(401, new { errors = new[] { new { code = 401, message = "Could not authenticate you (header rejected by twitter)." } } });
             if (r.File == null) return Response.Json(400, new { errors = new[] { new { code = 400, message = "No media given" } } });
             string id = server.Store("twitpic", "photos", r.File.Data, r["message"] ?? "");
