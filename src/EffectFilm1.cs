@@ -10,22 +10,41 @@ namespace CameraFX
      */
     public class EffectFilm1 : EffectBasic
     {
-        public EffectFilm1()
-        {
-            this.ImageName = "/images/effect_film1.jpg";
-            this.EffectName = "Film 1";
-            this.hasOptions = false;
-        }
+        /// <summary>
+        /// Per channel (red, green, blue) on the 0..1 scale: each becomes channel * scale + lift.
+        /// </summary>
+        private readonly double[] scale;
+        private readonly double[] lift;
 
         /// <summary>
         /// Warm film: red is lifted and blue held back, e.g. (200, 100, 50) becomes (240, 105, 40).
-        /// The mask is applied last.
+        /// </summary>
+        public EffectFilm1() : this("Film 1", "/images/effect_film1.jpg", new[] { 1.15, 1.0, 0.8 }, new[] { 0.04, 0.02, 0.0 })
+        {
+        }
+
+        /// <summary>
+        /// The other film looks differ from this one only in their per-channel scale and lift.
+        /// </summary>
+        protected EffectFilm1(string effectName, string imageName, double[] scale, double[] lift)
+        {
+            this.ImageName = imageName;
+            this.EffectName = effectName;
+            this.hasOptions = false;
+            this.scale = scale;
+            this.lift = lift;
+        }
+
+        /// <summary>
+        /// Scales and lifts each channel, clamped to 0..255. The mask is applied last.
         /// </summary>
         public override int[] processFrame(int[] img)
         {
             int a, r ,g ,b;
             int pix;
             int index = 0;
+            double scaleR = scale[0], scaleG = scale[1], scaleB = scale[2];
+            double liftR = lift[0], liftG = lift[1], liftB = lift[2];
             unchecked
             {
                 for (; index < img.Length; index++)
@@ -40,9 +59,9 @@ namespace CameraFX
                     double rgbG = g / 255.0;
                     double rgbB = b / 255.0;
 
-                    r = (int)((rgbR * 1.15 + 0.04) * 255.0);
-                    g = (int)((rgbG + 0.02) * 255.0);
-                    b = (int)((rgbB * 0.8) * 255.0);
+                    r = (int)((rgbR * scaleR + liftR) * 255.0);
+                    g = (int)((rgbG * scaleG + liftG) * 255.0);
+                    b = (int)((rgbB * scaleB + liftB) * 255.0);
 
                     r = Math.Max(0, Math.Min(255, r));
                     g = Math.Max(0, Math.Min(255, g));

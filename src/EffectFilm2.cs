@@ -1,67 +1,15 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Controls;
-
 namespace CameraFX
 {
     /**
      * Effect: Film 2
      */
-    public class EffectFilm2 : EffectBasic
+    public class EffectFilm2 : EffectFilm1
     {
-        public EffectFilm2()
-        {
-            this.ImageName = "/images/effect_film2.jpg";
-            this.EffectName = "Film 2";
-            this.hasOptions = false;
-        }
-
         /// <summary>
         /// Cool film: blue is lifted and red held back, e.g. (200, 100, 50) becomes (170, 100, 70).
-        /// The mask is applied last.
         /// </summary>
-        public override int[] processFrame(int[] img)
+        public EffectFilm2() : base("Film 2", "/images/effect_film2.jpg", new[] { 0.85, 0.95, 1.15 }, new[] { 0.0, 0.02, 0.05 })
         {
-            int a, r ,g ,b;
-            int pix;
-            int index = 0;
-            unchecked
-            {
-                for (; index < img.Length; index++)
-                {
-                    pix = img[index];
-                    a = (int)(pix >> 24);
-                    r = (int)((pix & 0xFF0000) >> 16);
-                    g = (int)((pix & 0x00FF00) >> 8);
-                    b = (int)(pix & 0x0000FF);
-
-                    double rgbR = r / 255.0;
-                    double rgbG = g / 255.0;
-                    double rgbB = b / 255.0;
-
-                    r = (int)((rgbR * 0.85) * 255.0);
-                    g = (int)((rgbG * 0.95 + 0.02) * 255.0);
-                    b = (int)((rgbB * 1.15 + 0.05) * 255.0);
-
-                    r = Math.Max(0, Math.Min(255, r));
-                    g = Math.Max(0, Math.Min(255, g));
-                    b = Math.Max(0, Math.Min(255, b));
-
-                    if (this.hasAlphaMap)
-                    {
-                        int alpha = this.alphaBuffer[index];
-                        if (alpha < 0x100)
-                        {
-                            r = (r * alpha) >> 8;
-                            g = (g * alpha) >> 8;
-                            b = (b * alpha) >> 8;
-                        }
-                    }
-                    img[index] = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
-                }
-            }
-            return img;
         }
     }
 }
