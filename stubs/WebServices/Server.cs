@@ -177,12 +177,20 @@ public sealed class Server : IDisposable
             response = Response.Text(500, e.Message);
         }
         response ??= Response.Text(404, "Not Found");
-        var http = context.Response;
-        http.StatusCode = response.Status;
-        http.ContentType = response.ContentType;
-        if (response.Location != null) http.RedirectLocation = response.Location;
-        http.OutputStream.Write(response.Body);
-        http.Close();
+        try
+        {
+            var http = context.Response;
+            http.StatusCode = response.Status;
+            http.ContentType = response.ContentType;
+            http.KeepAlive = false;
+            if (response.Location != null) http.RedirectLocation = response.Location;
+            http.OutputStream.Write(response.Body);
+            http.Close();
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("web: reply failed: " + e.Message);
+        }
     }
 
     public static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
