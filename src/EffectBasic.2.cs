@@ -53,9 +53,9 @@ namespace CameraFX
             {
                 for (x = 0; x < _width2; x = x + 2)
                 {
-                    pos = (y * _width4) + x;
-                    ty = offsetBuffer[pos];
-                    tx = offsetBuffer[pos + 1];
+                    pos = (y * _width2) + x;
+                    tx = offsetBuffer[pos];
+                    ty = offsetBuffer[pos + 1];
 
                     // A pair that points outside the frame is drawn as 0, which is black with zero
                     // alpha.

@@ -42,9 +42,9 @@ namespace CameraFX
                     }
                     else
                     {
-                        // The weights 7+38+19 sum to 64; adding 32 rounds and >>6 divides by 64.
-                        // For r=200, g=100, b=50: 6182>>6 = 96.
-                        paintColor = ((r * 7) + (g * 38) + (b * 19) + 32) >> 6;
+                        // The weights 19+38+7 sum to 64; adding 32 rounds and >>6 divides by 64.
+                        // For r=200, g=100, b=50: 7982>>6 = 124.
+                        paintColor = ((r * 19) + (g * 38) + (b * 7) + 32) >> 6;
                     }
                     if (this.hasAlphaMap)
                     {

@@ -145,9 +145,7 @@ namespace CameraFX
                     double ct = Math.Cos(theta + degree * radius);
                     _x = hh + radius * ct;
 
-                    // x is checked against bw, which is twice the width, rather than w, so a
-                    // source x between w and 2w is kept.
-                    if (_x > 0 && _x < bw)
+                    if (_x > 0 && _x < w)
                     {
                         offsetBuffer[pos] = (short)_x;
                     }

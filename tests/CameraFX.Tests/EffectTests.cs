@@ -83,6 +83,24 @@ public class EffectTests : PhoneTest
     }
 
     [Fact]
+    public void GrayWeighsGreenThenRedThenBlue()
+    {
+        var p = Run(new EffectGray(), 2, 1, new[] { Argb(255, 200, 100, 50), Argb(255, 50, 100, 200) });
+        Assert.Equal(new[] { Argb(255, 124, 124, 124), Argb(255, 96, 96, 96) }, p);
+    }
+
+    [Fact]
+    public void TwirlOffsetTableDrawsEveryPixelFromInsideTheFrame()
+    {
+        var twirl = new EffectTwirl();
+        Run(twirl, 240, 120, new int[240 * 120]);
+        var drawn = new int[240 * 120];
+        twirl.drawOffsetBuffer(ref drawn);
+        // The colour buffers are empty, so a source inside the frame draws opaque black and one outside draws 0.
+        Assert.All(drawn, c => Assert.Equal(unchecked((int)0xFF000000), c));
+    }
+
+    [Fact]
     public void SelectingAnEffectChangesTheViewfinderFrames()
     {
         Start();
