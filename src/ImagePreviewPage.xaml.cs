@@ -50,8 +50,8 @@ namespace CameraFX
 
 
         /// <summary>
-        /// Runs on a background thread. Encoding or library errors are swallowed, so the image is
-        /// cleared and the page goes back whether or not the save succeeded.
+        /// Runs on a background thread. On an encoding or library error the image stays on the
+        /// page and the user is told, so the save can be tried again.
         /// </summary>
         private void imageSavingWorker()
         {
@@ -59,21 +59,40 @@ namespace CameraFX
             {
                 MemoryStream stream = new MemoryStream();
 
-                /// save image to jpg
-                Extensions.SaveJpeg(MainPage.currentImage, stream, MainPage.currentImage.PixelWidth, MainPage.currentImage.PixelHeight, 0, 100);
+                /// save image to jpg, on the UI thread that owns the bitmap
+                Exception encodingError = null;
+                var encoded = new System.Threading.ManualResetEvent(false);
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    try { Extensions.SaveJpeg(MainPage.currentImage, stream, MainPage.currentImage.PixelWidth, MainPage.currentImage.PixelHeight, 0, 100); }
+                    catch (Exception ex) { encodingError = ex; }
+                    encoded.Set();
+                });
+                encoded.WaitOne();
+                if (encodingError != null) throw encodingError;
                 // SaveJpeg leaves the stream at its end; it must be rewound or the media library
                 // would read zero bytes.
                 stream.Position = 0;                  
                 
                 /// save jpg to media library
-                MediaLibrary library = new MediaLibrary();
-                // Names are only to the second, e.g. 2012-03-04-15-06-07.jpg, so two saves within
-                // the same second get the same name.
-                string pictureName = string.Format("{0:yyyy-MM-dd-HH-mm-ss}.jpg", DateTime.Now);
-                library.SavePicture(pictureName, stream);
+                using (MediaLibrary library = new MediaLibrary())
+                {
+                    // Names are only to the second, e.g. 2012-03-04-15-06-07.jpg, so two saves
+                    // within the same second get the same name.
+                    string pictureName = string.Format("{0:yyyy-MM-dd-HH-mm-ss}.jpg", DateTime.Now);
+                    library.SavePicture(pictureName, stream);
+                }
             }
             catch(Exception e)
-            {}
+            {
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        textBlockSaving.Visibility = System.Windows.Visibility.Collapsed;
+                        mSavedPressed = false;
+                        MessageBox.Show("The picture could not be saved. Please try again.", "Error", MessageBoxButton.OK);
+                    });
+                return;
+            }
 
             // Clearing here makes a later savePicture call take the "no image" branch instead of
             // saving the same picture again.

@@ -36,10 +36,11 @@ namespace CameraFX
         private Thread camDispThread = null;
         private static ManualResetEvent captureEvent = new ManualResetEvent(true);
         /// <summary>
-        /// Gates the preview pump thread. It is reset before a processed frame is handed to the UI
-        /// thread and set again once the UI has copied it, so at most one frame is in flight and
-        /// the pixel buffer is not overwritten while it is being copied. It starts signalled so the
-        /// first WaitOne passes at once.
+        /// Gates the preview pump thread. It is reset before a processed frame or an effect change
+        /// is handed to the UI thread and set again once the UI has done it, so at most one frame
+        /// is in flight, the pixel buffer is not overwritten while it is being copied and no frame
+        /// is processed while the effect is changed. It starts signalled so the first WaitOne
+        /// passes at once.
         /// </summary>
         private static ManualResetEvent pauseFramesEvent = new ManualResetEvent(true);
         private Size camResolution = new Size(0, 0);
@@ -274,6 +275,10 @@ namespace CameraFX
                 // on it.
                 camDispThread = new Thread(new ThreadStart(startCamDispose));
                 camDispThread.Start();
+                // Attached again with the new camera in OnNavigatedTo.
+                CameraButtons.ShutterKeyHalfPressed -= OnButtonHalfPress;
+                CameraButtons.ShutterKeyPressed -= OnButtonFullPress;
+                CameraButtons.ShutterKeyReleased -= OnButtonRelease;
                 if (showOptions)
                 {
                     effect.hideOptions(this.LayoutRoot);
@@ -415,9 +420,11 @@ namespace CameraFX
                 b.SaveJpeg(stream, b.PixelWidth, b.PixelHeight, 0, 100);
                 stream.Position = 0;
 
-                MediaLibrary mediaLibrary = new MediaLibrary();
-                var fileName = String.Format("{0:yyyy-MM-dd-HH-mm-ss}.jpg", DateTime.Now);
-                mediaLibrary.SavePicture(fileName, stream);
+                using (MediaLibrary mediaLibrary = new MediaLibrary())
+                {
+                    var fileName = String.Format("{0:yyyy-MM-dd-HH-mm-ss}.jpg", DateTime.Now);
+                    mediaLibrary.SavePicture(fileName, stream);
+                }
             });
         }
 
@@ -598,10 +605,8 @@ namespace CameraFX
                                     effectImage.Source = wb;
                                 }
 
-                                // lastEffectIdx is only advanced here, on the UI thread. Until
-                                // this lambda runs, later iterations keep seeing the mismatch and
-                                // may queue it again, and the repeat then finds the indices equal
-                                // and does nothing.
+                                // lastEffectIdx is only advanced here, on the UI thread; the
+                                // pump thread waits for this lambda before it processes a frame.
                                 if (selEffectIdx != lastEffectIdx)
                                 {
                                     // The outgoing effect frees its buffers before the next effect
@@ -626,10 +631,15 @@ namespace CameraFX
                                     textBlockLoadingEffect.Visibility = System.Windows.Visibility.Collapsed;
                                     lastEffectIdx = selEffectIdx;
                                 }
+                                pauseFramesEvent.Set();
 
                             };
 
+                            // The effect is cleaned and resized on the UI thread, so no frame is
+                            // processed with it until that is done.
+                            pauseFramesEvent.Reset();
                             Deployment.Current.Dispatcher.BeginInvoke(setOptions);
+                            pauseFramesEvent.WaitOne();
                         }
                     }
 

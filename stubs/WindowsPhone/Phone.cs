@@ -240,8 +240,10 @@ namespace Microsoft.Phone.Tasks
 namespace Microsoft.Xna.Framework.Media
 {
     /// <summary>Saves into the pictures folder (CAMERAFX_PICTURES, default "Pictures" under the working folder).</summary>
-    public class MediaLibrary
+    public class MediaLibrary : IDisposable
     {
+        public void Dispose() { }
+
         public void SavePicture(string name, Stream source)
         {
             string folder = Environment.GetEnvironmentVariable("CAMERAFX_PICTURES") ?? "Pictures";

@@ -72,6 +72,19 @@ public class CaptureTests : PhoneTest
     }
 
     [Fact]
+    public void APictureThatCannotBeSavedStaysOnThePreview()
+    {
+        File.WriteAllText(Path.Combine(folder, "Pictures"), "");
+        Start();
+        TakePhoto(Color);
+        phone.Click("Save");
+        Until(() => System.Windows.MessageBox.Showing != null, "the error message");
+        phone.Answer(true);
+        Assert.IsType<Page1>(phone.Page);
+        Assert.NotNull(MainPage.currentImage);
+    }
+
+    [Fact]
     public void BackKeyOnThePreviewSaves()
     {
         Start();
