@@ -250,7 +250,7 @@ namespace CameraFX {
             // own boundary, and this boundary opens the file part.
             m_memStream.Write(start, 0, start.Length);
 
-            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n Content-Type: application/octet-stream\r\n\r\n";
+            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
             string header = string.Format(headerTemplate, "source", fn);
             byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
             m_memStream.Write(headerbytes, 0, headerbytes.Length);
@@ -262,9 +262,8 @@ namespace CameraFX {
                     while ((read = fs.Read(buffer, 0, buffer.Length)) != 0) {
                         m_memStream.Write(buffer, 0, read);
                     }
-                    // The closing delimiter reuses the opening boundary without a trailing "--",
-                    // so the body ends on an open boundary line.
-                    m_memStream.Write(start, 0, start.Length);
+                    byte[] end = WebserviceBase.StringToAscii("\r\n--" + boundary + "--\r\n");
+                    m_memStream.Write(end, 0, end.Length);
                     fs.Close();
                 }
             }

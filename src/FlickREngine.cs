@@ -387,7 +387,7 @@ namespace CameraFX {
 
 			// The whole file is read into memory before sending, so that the length is known and
 			// can be given in a header.
-			String headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n Content-Type: image/jpeg\r\n\r\n";
+			String headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: image/jpeg\r\n\r\n";
 
 			var header = string.Format(headerTemplate, "photo", fn);
 			byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
@@ -399,8 +399,8 @@ namespace CameraFX {
 				while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0) {
 					m_memStream.Write(buffer, 0, bytesRead);
 				}
-				// The closing separator reuses boundarybytes with no trailing "--".
-				m_memStream.Write(boundarybytes, 0, boundarybytes.Length);
+				var endbytes = StringToAscii("\r\n--" + boundary + "--\r\n");
+				m_memStream.Write(endbytes, 0, endbytes.Length);
 				fileStream.Close ();
 			}
 			request.Headers ["ContentLength"] = Convert.ToString(m_memStream.Length);

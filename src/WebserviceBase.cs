@@ -70,6 +70,7 @@ namespace CameraFX
             int b = 100;
             byte[] data = new byte[b];
             random.GetBytes(data);
+            random.Dispose();
 
             // BitConverter writes each hash byte as two uppercase hex digits separated by dashes.
             // Removing the dashes leaves one continuous hex string.

@@ -67,10 +67,7 @@ public sealed class Request
         return r;
     }
 
-    /// <summary>
-    /// The parts between the boundaries. Taken as the engines send them: a header line may be
-    /// folded onto the next, and the last boundary may lack its closing "--".
-    /// </summary>
+    /// <summary>The parts between the boundaries.</summary>
     static List<Part> Multipart(byte[] body, string boundary)
     {
         var parts = new List<Part>();
