@@ -44,7 +44,6 @@ namespace CameraFX
 
             int _width = width;
             int _width2 = _width * 2;
-            int _width4 = _width * 4;
 
             int _height = height;
             int px = 0;
