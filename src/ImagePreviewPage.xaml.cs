@@ -69,6 +69,7 @@ namespace CameraFX
                     encoded.Set();
                 });
                 encoded.WaitOne();
+                encoded.Dispose();
                 if (encodingError != null) throw encodingError;
                 // SaveJpeg leaves the stream at its end; it must be rewound or the media library
                 // would read zero bytes.
