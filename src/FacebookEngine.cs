@@ -270,7 +270,7 @@ namespace CameraFX {
 
             // The request length is set from the fully buffered body, so the whole multipart
             // payload must be built before the request stream is opened.
-            req.Headers["ContentLength"] = Convert.ToString(m_memStream.Length);
+            req.ContentLength = m_memStream.Length;
 
             req.BeginGetRequestStream(new AsyncCallback(UploadPhotoSendCB), req);
         }
@@ -278,7 +278,8 @@ namespace CameraFX {
         public void UploadPhotoSendCB(IAsyncResult result) {
             try {
                 HttpWebRequest req = (HttpWebRequest)result.AsyncState;
-                Stream stream = req.EndGetRequestStream(result);
+                // A failed write still closes the request stream, as it leaves this block.
+                using Stream stream = req.EndGetRequestStream(result);
 
                 // The buffer was left at its end after writing, so it must be rewound before it is
                 // copied to the request.
@@ -309,6 +310,7 @@ namespace CameraFX {
                 req.BeginGetResponse(new AsyncCallback(UploadPhotoCB), req);
 
             } catch (Exception) {
+                if (m_memStream != null) m_memStream.Close();
                 _PhotoUploaded(false);
             }
         }

@@ -403,7 +403,7 @@ namespace CameraFX {
 				m_memStream.Write(endbytes, 0, endbytes.Length);
 				fileStream.Close ();
 			}
-			request.Headers ["ContentLength"] = Convert.ToString(m_memStream.Length);
+			request.ContentLength = m_memStream.Length;
 			request.BeginGetRequestStream (UploadPhotoSendCB, request);
 		}
 
@@ -411,7 +411,8 @@ namespace CameraFX {
 		{
 			try{
 				HttpWebRequest request = (HttpWebRequest)result.AsyncState;
-				Stream stream = request.EndGetRequestStream(result);
+				// A failed write still closes the request stream, as it leaves this block.
+				using Stream stream = request.EndGetRequestStream(result);
 				// The buffer was left at its end by the writes above, so it is rewound before
 				// being copied out.
 				m_memStream.Position = 0;
@@ -441,7 +442,10 @@ namespace CameraFX {
 				m_memStream = null;
 				request.BeginGetResponse(UploadPhotoCB, request);
 			}
-			catch(Exception){ _PhotoUploaded(false); }
+			catch(Exception){
+				if (m_memStream != null) m_memStream.Close();
+				_PhotoUploaded(false);
+			}
 		}
 		public void UploadPhotoCB(IAsyncResult result)
 		{

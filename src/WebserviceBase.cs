@@ -21,13 +21,13 @@ namespace CameraFX
         public event BoolEventHandler PhotoUploaded;
         public event UploadProgressEventHandler UploadProgress;
 
-        //a protected method to send out the result event
-        protected void _TockenChecked(bool res) { TockenChecked(res); }
-        protected void _AlbumListLoaded(bool res) { AlbumListLoaded(res); }
-        protected void _PhotoUploaded(bool res) { PhotoUploaded(res); }
-        protected void _OpenWebsite(string res) { OpenWebsite(res); }
-        protected void _AlbumAdded(string res) { AlbumAdded(res); }
-        protected void _UploadProgress(bool started, long total, long progress) { UploadProgress(started, total, progress); }
+        //a protected method to send out the result event; an event nobody listens to is skipped
+        protected void _TockenChecked(bool res) { TockenChecked?.Invoke(res); }
+        protected void _AlbumListLoaded(bool res) { AlbumListLoaded?.Invoke(res); }
+        protected void _PhotoUploaded(bool res) { PhotoUploaded?.Invoke(res); }
+        protected void _OpenWebsite(string res) { OpenWebsite?.Invoke(res); }
+        protected void _AlbumAdded(string res) { AlbumAdded?.Invoke(res); }
+        protected void _UploadProgress(bool started, long total, long progress) { UploadProgress?.Invoke(started, total, progress); }
 
         //the boundary string must be the same for all varibles and the file upload
         protected string boundary = "----------------------------" + DateTime.Now.Ticks.ToString("x");
@@ -52,15 +52,21 @@ namespace CameraFX
             byte[] buffer = new byte[4096];
             int read = 0;
             int totalBytes = 0;
-            while ((read = body.Read(buffer, 0, buffer.Length)) != 0)
+            try
             {
-                totalBytes += read;
-                _UploadProgress(false, body.Length, totalBytes);
-                stream.Write(buffer, 0, read);
+                while ((read = body.Read(buffer, 0, buffer.Length)) != 0)
+                {
+                    totalBytes += read;
+                    _UploadProgress(false, body.Length, totalBytes);
+                    stream.Write(buffer, 0, read);
+                }
             }
-
-            body.Close();
-            stream.Close();
+            finally
+            {
+                // A failed write still closes the body and the request stream.
+                body.Close();
+                stream.Close();
+            }
         }
 
         //generates an MD5 sum of random bytes. this is used to generate some kind of sessions ID that must not be the same for each user

@@ -109,6 +109,22 @@ public class UploadTests : PhoneTest
     }
 
     [Fact]
+    public void AnEngineWithoutAProgressHandlerStillUploads()
+    {
+        OpenUploadPage();
+        phone.Tap("listBoxSelection", "Facebook");
+        SignIn("The Facebook website will be opened");
+        UntilShows("0 * Default album");
+        var engine = new FacebookEngine((string)IsolatedStorageSettings.ApplicationSettings["m_fbToken"], "YOUR_FACEBOOK_APP_ID", "http://webservices.example/fbauth_camfx.php?sid");
+        bool? uploaded = null;
+        engine.PhotoUploaded += result => uploaded = result;
+        engine.UploadPhoto("webuploadimage.jpg", "", "No progress bar");
+        Until(() => uploaded != null, "the upload's result");
+        Assert.True(uploaded);
+        Assert.Equal("No progress bar", Message(Assert.Single(Stored("facebook"))));
+    }
+
+    [Fact]
     public void RefusedFacebookTokenLeadsToSignInAndCancelBackToTheList()
     {
         Start();
