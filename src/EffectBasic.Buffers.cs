@@ -61,9 +61,9 @@ namespace CameraFX
                     if (tx < _width && ty < _height && tx >= 0 && ty >= 0)
                     {
                         UInt32 c = 0xFF000000;
-                        c |= (UInt32)((UInt32)redBuffer[ty * _width + tx] << 16);
-                        c |= (UInt32)((UInt32)greenBuffer[ty * _width + tx] << 8);
-                        c |= (UInt32)((UInt32)blueBuffer[ty * _width + tx] << 0);
+                        c |= (UInt32)redBuffer[ty * _width + tx] << 16;
+                        c |= (UInt32)greenBuffer[ty * _width + tx] << 8;
+                        c |= (UInt32)blueBuffer[ty * _width + tx] << 0;
                         buffer[px++] = (int)c;
                     }
                     else

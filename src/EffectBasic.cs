@@ -186,28 +186,26 @@ namespace CameraFX
                 this.bResetOffsetBuffer = false;
             }
 
-            // Despite its name this is the row length, used both as the x bound and as the row
-            // stride.
-            int widthTimesHeight = width; // this.height is so weird because of the frame rotation!
+            int rowLength = width; // this.height is so weird because of the frame rotation!
 
             for (int y = 0; y < height; y++)
             {
-                for (int x = 0; x < widthTimesHeight; x++)
+                for (int x = 0; x < rowLength; x++)
                 {
-                    int i = y * widthTimesHeight + x;
+                    int i = y * rowLength + x;
                     // Equals 2*i, the pair of offset entries for this pixel.
                     int k = y * width * 2 + x * 2;
 
                     // In this absolute mode the pair is a source coordinate, not a shift.
-                    int dx = (int)offsetBuffer[k];
-                    int dy = (int)offsetBuffer[k + 1];
+                    int dx = offsetBuffer[k];
+                    int dy = offsetBuffer[k + 1];
 
                     // double buffered!
-                    if (dy >= 0 && dy < height && dx >= 0 && dx < widthTimesHeight)
+                    if (dy >= 0 && dy < height && dx >= 0 && dx < rowLength)
                     {
                         // Reads from img and writes to imageBuffer, so no output pixel overwrites
                         // a source another pixel still needs.
-                        imageBuffer[i] = img[dy * widthTimesHeight + dx];
+                        imageBuffer[i] = img[dy * rowLength + dx];
                     }
                     else
                     {
@@ -259,22 +257,22 @@ namespace CameraFX
 
             // Same layout as the absolute filter, but here each pair is a shift added to the
             // pixel's own x and y.
-            int widthTimesHeight = width; // this.height is so weird because of the frame rotation!
+            int rowLength = width; // this.height is so weird because of the frame rotation!
 
             for (int y = 0; y < height; y++)
             {
-                for (int x = 0; x < widthTimesHeight; x++)
+                for (int x = 0; x < rowLength; x++)
                 {
-                    int i = y * widthTimesHeight + x;
+                    int i = y * rowLength + x;
                     int k = y * width * 2 + x * 2;
 
-                    int dx = (int)offsetBuffer[k];
-                    int dy = (int)offsetBuffer[k + 1];
+                    int dx = offsetBuffer[k];
+                    int dy = offsetBuffer[k + 1];
 
                     // double buffered!
-                    if (y + dy >= 0 && y + dy < height && x + dx >= 0 && x + dx < widthTimesHeight)
+                    if (y + dy >= 0 && y + dy < height && x + dx >= 0 && x + dx < rowLength)
                     {
-                        imageBuffer[i] = img[(y + dy) * widthTimesHeight + (x + dx)];
+                        imageBuffer[i] = img[(y + dy) * rowLength + (x + dx)];
                     }
                     else
                     {
