@@ -34,7 +34,7 @@ namespace CameraFX
             {
                 for (int index = 0; index < img.Length; index++)
                 {
-                    a = (int)(img[index] >> 24);
+                    a = img[index] >> 24;
                     paintColor = brightnessBuffer[index] < middle ? 0 : 255;
 
                     if (this.hasAlphaMap)

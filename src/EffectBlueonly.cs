@@ -29,10 +29,10 @@ namespace CameraFX
                 for (; index < img.Length; index++)
                 {
                     pix = img[index];
-                    a = (int)(pix >> 24);
+                    a = pix >> 24;
                     r = 0;
                     g = 0;
-                    b = (int)(pix & 0x0000FF);
+                    b = pix & 0x0000FF;
 
                     if (this.hasAlphaMap)
                     {

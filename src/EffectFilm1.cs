@@ -50,10 +50,10 @@ namespace CameraFX
                 for (; index < img.Length; index++)
                 {
                     pix = img[index];
-                    a = (int)(pix >> 24);
-                    r = (int)((pix & 0xFF0000) >> 16);
-                    g = (int)((pix & 0x00FF00) >> 8);
-                    b = (int)(pix & 0x0000FF);
+                    a = pix >> 24;
+                    r = (pix & 0xFF0000) >> 16;
+                    g = (pix & 0x00FF00) >> 8;
+                    b = pix & 0x0000FF;
 
                     double rgbR = r / 255.0;
                     double rgbG = g / 255.0;

@@ -35,10 +35,10 @@ namespace CameraFX
                     pix = img[index];
                     // This is an arithmetic shift, so alpha can come out negative. The & 0xff when
                     // repacking restores the original byte.
-                    a = (int)(pix >> 24);
-                    r = (int)((pix & 0xFF0000) >> 16);
-                    g = (int)((pix & 0x00FF00) >> 8);
-                    b = (int)(pix & 0x0000FF);
+                    a = pix >> 24;
+                    r = (pix & 0xFF0000) >> 16;
+                    g = (pix & 0x00FF00) >> 8;
+                    b = pix & 0x0000FF;
 
                     double rgbR = r / 255.0;
                     double rgbG = g / 255.0;
@@ -87,7 +87,6 @@ namespace CameraFX
                     img[index] = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
                 }
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }

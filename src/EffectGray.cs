@@ -30,10 +30,10 @@ namespace CameraFX
                 for (; index < img.Length; index++)
                 {
                     pix = img[index];
-                    a = (int)(pix >> 24);
-                    r = (int)((pix & 0xFF0000) >> 16);
-                    g = (int)((pix & 0x00FF00) >> 8);
-                    b = (int)(pix & 0x0000FF);
+                    a = pix >> 24;
+                    r = (pix & 0xFF0000) >> 16;
+                    g = (pix & 0x00FF00) >> 8;
+                    b = pix & 0x0000FF;
                     int paintColor;
                     // Pixels that are already gray skip the weighting and keep their exact value.
                     if (r == g && g == b)
@@ -57,7 +57,6 @@ namespace CameraFX
                     img[index] = ((a & 0xff) << 24) | ((paintColor & 0xff) << 16) | ((paintColor & 0xff) << 8) | (paintColor & 0xff);
                 }
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }

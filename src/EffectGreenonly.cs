@@ -29,9 +29,9 @@ namespace CameraFX
                 for (; index < img.Length; index++)
                 {
                     pix = img[index];
-                    a = (int)(pix >> 24);
+                    a = pix >> 24;
                     r = 0;
-                    g = (int)((pix & 0x00FF00) >> 8);
+                    g = (pix & 0x00FF00) >> 8;
                     b = 0;
 
                     if (this.hasAlphaMap)
@@ -47,7 +47,6 @@ namespace CameraFX
                     img[index] = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
                 }
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }

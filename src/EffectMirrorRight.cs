@@ -39,10 +39,10 @@ namespace CameraFX
                     {
                         int alpha = this.alphaBuffer[ind1];
                         pix = img[ind1];
-                        a = (int)(pix >> 24);
-                        r = (int)((pix & 0xFF0000) >> 16);
-                        g = (int)((pix & 0x00FF00) >> 8);
-                        b = (int)(pix & 0x0000FF);
+                        a = pix >> 24;
+                        r = (pix & 0xFF0000) >> 16;
+                        g = (pix & 0x00FF00) >> 8;
+                        b = pix & 0x0000FF;
 
                         if (alpha < 0x100)
                         {
@@ -57,10 +57,10 @@ namespace CameraFX
                         // mask value.
                         alpha = this.alphaBuffer[ind2];
                         pix = img[ind2];
-                        a = (int)(pix >> 24);
-                        r = (int)((pix & 0xFF0000) >> 16);
-                        g = (int)((pix & 0x00FF00) >> 8);
-                        b = (int)(pix & 0x0000FF);
+                        a = pix >> 24;
+                        r = (pix & 0xFF0000) >> 16;
+                        g = (pix & 0x00FF00) >> 8;
+                        b = pix & 0x0000FF;
 
                         if (alpha < 0x100)
                         {
@@ -73,7 +73,6 @@ namespace CameraFX
                     }
                 }
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }

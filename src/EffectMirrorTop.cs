@@ -42,10 +42,10 @@ namespace CameraFX
                 for (i = 0; i < img.Length; i++)
                 {
                     pix = img[i];
-                    a = (int)(pix >> 24);
-                    r = (int)((pix & 0xFF0000) >> 16);
-                    g = (int)((pix & 0x00FF00) >> 8);
-                    b = (int)(pix & 0x0000FF);
+                    a = pix >> 24;
+                    r = (pix & 0xFF0000) >> 16;
+                    g = (pix & 0x00FF00) >> 8;
+                    b = pix & 0x0000FF;
 
                     int alpha = this.alphaBuffer[i];
                     if (alpha < 0x100)
@@ -59,7 +59,6 @@ namespace CameraFX
                 }
             }
 
-            img.CopyTo(img, 0);
             return img;
         }
     }

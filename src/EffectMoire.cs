@@ -70,7 +70,7 @@ namespace CameraFX
             ui_slider.Maximum = 10;
             // Starts at the saved or default degree, so reopening the options shows what is in
             // use.
-            ui_slider.Value = (double)this.degree;
+            ui_slider.Value = this.degree;
             ui_slider.Background = new SolidColorBrush(Colors.Black);
             Grid.SetRow(ui_slider, 1);
             root.Children.Add(ui_slider);

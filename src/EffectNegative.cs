@@ -29,10 +29,10 @@ namespace CameraFX
                 for (; index < img.Length; index++)
                 {
                     pix = img[index];
-                    a = (int)(pix >> 24);
-                    r = (int)((pix & 0xFF0000) >> 16);
-                    g = (int)((pix & 0x00FF00) >> 8);
-                    b = (int)(pix & 0x0000FF);
+                    a = pix >> 24;
+                    r = (pix & 0xFF0000) >> 16;
+                    g = (pix & 0x00FF00) >> 8;
+                    b = pix & 0x0000FF;
 
                     // The inversion comes before the mask, so masked areas fade toward black
                     // rather than toward the original colour.
@@ -54,7 +54,6 @@ namespace CameraFX
                     img[index] = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
                 }
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }

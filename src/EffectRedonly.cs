@@ -39,7 +39,6 @@ namespace CameraFX
                 }
                 img[i] = ((d & 0xFF) << 24) | ((a & 0xFF) << 16) | ((b & 0xFF) << 8) | (c & 0xFF);
             }
-            img.CopyTo(img, 0);
 
             return img;
         }

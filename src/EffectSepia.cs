@@ -132,9 +132,9 @@ namespace CameraFX
                 if (g < (depth - 1)) g = 255;
 
                 b = gray >> 8;
-                r = (int)Math.Max(0, Math.Min(255, r));
-                g = (int)Math.Max(0, Math.Min(255, g));
-                b = (int)Math.Max(0, Math.Min(255, b));
+                r = Math.Max(0, Math.Min(255, r));
+                g = Math.Max(0, Math.Min(255, g));
+                b = Math.Max(0, Math.Min(255, b));
 
                 // When an alpha map is set, values under 256 scale the colour toward black, and
                 // 256 or more leave the pixel unchanged.
@@ -153,7 +153,6 @@ namespace CameraFX
                 // recomputed.
                 img[i] = (ai & 0xFF) << 24 | (r & 0xFF) << 16 | (g & 0xFF) << 8 | (b & 0xFF);
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }

@@ -114,9 +114,9 @@ namespace CameraFX
                 if (b > 0)
                     b = ((threshold - b) << 8) / b;
 
-                r = (int)Math.Max(0, Math.Min(255, r));
-                g = (int)Math.Max(0, Math.Min(255, g));
-                b = (int)Math.Max(0, Math.Min(255, b));
+                r = Math.Max(0, Math.Min(255, r));
+                g = Math.Max(0, Math.Min(255, g));
+                b = Math.Max(0, Math.Min(255, b));
 
                 // Alpha values under 256 darken the pixel in proportion; 256 or more leave it
                 // unchanged.
@@ -134,7 +134,6 @@ namespace CameraFX
                 // The original top byte is kept; only RGB change.
                 img[i] = (ai & 0xFF) << 24 | (r & 0xFF) << 16 | (g & 0xFF) << 8 | (b & 0xFF);
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }

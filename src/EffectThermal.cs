@@ -53,9 +53,9 @@ namespace CameraFX
                     b = g;
                     g = (255 - g);
                 }
-                r = (int)Math.Max(0, Math.Min(255, r));
-                g = (int)Math.Max(0, Math.Min(255, g));
-                b = (int)Math.Max(0, Math.Min(255, b));
+                r = Math.Max(0, Math.Min(255, r));
+                g = Math.Max(0, Math.Min(255, g));
+                b = Math.Max(0, Math.Min(255, b));
 
                 // Alpha values under 256 darken the pixel; 256 or more leave it unchanged.
                 if (hasAlphaMap)
@@ -71,7 +71,6 @@ namespace CameraFX
 
                 img[i] = (ai & 0xFF) << 24 | (r & 0xFF) << 16 | (g & 0xFF) << 8 | (b & 0xFF);
             }
-            img.CopyTo(img, 0);
             return img;
         }
     }
