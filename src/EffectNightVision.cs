@@ -134,64 +134,64 @@ namespace CameraFX
 
         public override int[] processFrame(int[] img)
         {
-            int a, b, c, d, e, gray, aF;
+            int r, g, b, a, pix, gray, alpha;
             // Amplification in 8.8 fixed point, so 1.5 becomes 384 and the shift by 8 after
             // multiplying restores the scale.
-            int aFr = (int)(amplification * 256);
+            int ampFixed = (int)(amplification * 256);
             
 
             for (int i = 0; i < img.Length; i++)
             {
-                e = img[i];
+                pix = img[i];
                 // Arithmetic shift keeps the sign, so alpha may be negative here; it is masked to
                 // 8 bits when the pixel is rebuilt.
-                d = e >> 24;
-                a = (e & 0x00FF0000) >> 16;
-                b = (e & 0x0000FF00) >> 8;
-                c = (e & 0x000000FF);
+                a = pix >> 24;
+                r = (pix & 0x00FF0000) >> 16;
+                g = (pix & 0x0000FF00) >> 8;
+                b = (pix & 0x000000FF);
                 // Luma weights 30/59/11 out of 100; white (255,255,255) gives 255, and the
                 // threshold slider range 0 to 255 covers this whole span.
-                gray = (a * 30 + b * 59 + c * 11) / 100;
+                gray = (r * 30 + g * 59 + b * 11) / 100;
                 // Channels are lifted to 8 fractional bits so the fixed-point multiplies below
                 // lose no precision before the final shift.
-                a = a << 8;
+                r = r << 8;
+                g = g << 8;
                 b = b << 8;
-                c = c << 8;
 
                 // Only pixels darker than the threshold are brightened, so with threshold 0
                 // nothing is amplified.
                 if (gray < threshold)
                 {
-                    a = (a * aFr) >> 8;
-                    b = (b * aFr) >> 8;
-                    c = (c * aFr) >> 8;
+                    r = (r * ampFixed) >> 8;
+                    g = (g * ampFixed) >> 8;
+                    b = (b * ampFixed) >> 8;
                 }
 
                 // Tints toward green: the shifts drop both the tint factor and the earlier 8-bit
                 // lift, e.g. green 200 gives ((51200*243)>>8)>>8 = 189.
-                a = ((a * 0x33) >> 8) >> 8; //51/256
-                b = ((b * 0xF3) >> 8) >> 8; //243/256
-                c = ((c * 0x19) >> 8) >> 8; //25/256
+                r = ((r * 0x33) >> 8) >> 8; //51/256
+                g = ((g * 0xF3) >> 8) >> 8; //243/256
+                b = ((b * 0x19) >> 8) >> 8; //25/256
 
                 // Clamp is required because amplification up to 3 can push a channel past 255
                 // before the tint.
-                a = Math.Max(0, Math.Min(255, a));
+                r = Math.Max(0, Math.Min(255, r));
+                g = Math.Max(0, Math.Min(255, g));
                 b = Math.Max(0, Math.Min(255, b));
-                c = Math.Max(0, Math.Min(255, c));
 
                 // Fade mask entries of 256 or more leave the pixel at full strength; smaller
                 // values scale it down, 128 giving half.
                 if (hasAlphaMap)
                 {
-                    aF = alphaBuffer[i];
-                    if (aF < 256)
+                    alpha = alphaBuffer[i];
+                    if (alpha < 256)
                     {
-                        a = (a * aF) >> 8;
-                        b = (b * aF) >> 8;
-                        c = (c * aF) >> 8;
+                        r = (r * alpha) >> 8;
+                        g = (g * alpha) >> 8;
+                        b = (b * alpha) >> 8;
                     }
                 }
-                img[i] = ((d & 0xFF) << 24) | ((a & 0xFF) << 16) | ((b & 0xFF) << 8) | (c & 0xFF);
+                img[i] = ((a & 0xFF) << 24) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF);
             }
 
             return img;

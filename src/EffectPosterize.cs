@@ -84,49 +84,49 @@ namespace CameraFX
 
         public override int[] processFrame(int[] img)
         {
-            int a,b,c,d,e,aF;
+            int r,g,b,a,pix,alpha;
             // Width of each band: 4 levels gives 64, and a channel of 200 snaps to band 3, which
             // is 192.
             int range = 256 / levels;
 
             //Create the colors that the posterize algorithm snaps to
-            byte[] als = new byte[levels];
-            byte[] bls = new byte[levels];
-            byte[] cls = new byte[levels];
+            byte[] redLevels = new byte[levels];
+            byte[] greenLevels = new byte[levels];
+            byte[] blueLevels = new byte[levels];
             for (int i = 0; i < levels; i++)
             {
-                als[i] = (byte)(i*range);
-                bls[i] = (byte)(i*range);
-                cls[i] = (byte)(i*range);
+                redLevels[i] = (byte)(i*range);
+                greenLevels[i] = (byte)(i*range);
+                blueLevels[i] = (byte)(i*range);
             }
 
             for (int i = 0; i < img.Length; i++)
             {
-                e = img[i];
-                d = e >> 24;
-                a = (e & 0x00FF0000) >> 16;
-                b = (e & 0x0000FF00) >> 8;
-                c = (e & 0x000000FF);
+                pix = img[i];
+                a = pix >> 24;
+                r = (pix & 0x00FF0000) >> 16;
+                g = (pix & 0x0000FF00) >> 8;
+                b = (pix & 0x000000FF);
 
                 // The index never exceeds levels-1, since 255/range is less than levels when
                 // levels is a power of two.
-                a = als[a / range];
-                b = bls[b / range];
-                c = cls[c / range];
+                r = redLevels[r / range];
+                g = greenLevels[g / range];
+                b = blueLevels[b / range];
 
                 // The fade mask scales the snapped values, so faded pixels can fall between the
                 // snap levels.
                 if (hasAlphaMap)
                 {
-                    aF = alphaBuffer[i];
-                    if (aF < 256)
+                    alpha = alphaBuffer[i];
+                    if (alpha < 256)
                     {
-                        a = (a * aF) >> 8;
-                        b = (b * aF) >> 8;
-                        c = (c * aF) >> 8;
+                        r = (r * alpha) >> 8;
+                        g = (g * alpha) >> 8;
+                        b = (b * alpha) >> 8;
                     }
                 }
-                img[i] = ((d & 0xFF) << 24) | ((a & 0xFF) << 16) | ((b & 0xFF) << 8) | (c & 0xFF);
+                img[i] = ((a & 0xFF) << 24) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF);
             }
 
             return img;

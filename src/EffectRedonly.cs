@@ -18,26 +18,26 @@ namespace CameraFX
         /// </summary>
         public override int[] processFrame(int[] img)
         {
-            int a, b, c, d, e, aF;
+            int r, g, b, a, pix, alpha;
             for (int i = 0; i < img.Length; i++)
             {
-                e = img[i];
-                d = e >> 24;
-                a = (e & 0x00FF0000) >> 16;
+                pix = img[i];
+                a = pix >> 24;
+                r = (pix & 0x00FF0000) >> 16;
+                g = 0;
                 b = 0;
-                c = 0;
 
                 if (hasAlphaMap)
                 {
-                    aF = alphaBuffer[i];
+                    alpha = alphaBuffer[i];
                     // Mask values below 256 fade only the red channel, since green and blue are
                     // already 0.
-                    if (aF < 256)
+                    if (alpha < 256)
                     {
-                        a = (a * aF) >> 8;
+                        r = (r * alpha) >> 8;
                     }
                 }
-                img[i] = ((d & 0xFF) << 24) | ((a & 0xFF) << 16) | ((b & 0xFF) << 8) | (c & 0xFF);
+                img[i] = ((a & 0xFF) << 24) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF);
             }
 
             return img;
