@@ -148,18 +148,18 @@ namespace CameraFX
             cx = w / 2;
             cy = h / 2;
 
-            int wTimesWithOffset = w * 2;
+            int lineLength = w * 2;
 
-            int pByte;
+            int pos;
             int px;
             int py;
 
             for (py = 0; py < h; py++)
             {
-                for (px = 0; px < wTimesWithOffset; px += 2)
+                for (px = 0; px < lineLength; px += 2)
                 {
                     // Same 2*i layout that applyAbsoluteOffsetFilter reads.
-                    pByte = py * wTimesWithOffset + px;
+                    pos = py * lineLength + px;
                     int x = px / 2;
 
                     int prex = (x - cx);
@@ -182,20 +182,20 @@ namespace CameraFX
                     // column 0 rather than leaving it unchanged.
                     if (nx > 0 && nx < w)
                     {
-                        offsetBuffer[pByte] = (short)nx;
+                        offsetBuffer[pos] = (short)nx;
                     }
                     else
                     {
-                        offsetBuffer[pByte] = 0;
+                        offsetBuffer[pos] = 0;
                     }
 
                     if (ny > 0 && ny < h)
                     {
-                        offsetBuffer[pByte + 1] = (short)ny;
+                        offsetBuffer[pos + 1] = (short)ny;
                     }
                     else
                     {
-                        offsetBuffer[pByte + 1] = 0;
+                        offsetBuffer[pos + 1] = 0;
                     }
                 }
             }

@@ -135,27 +135,27 @@ namespace CameraFX
         {
             int width = this.width;
             int height = this.height;
-            int offX, offY, index, xTrans, yTrans;
-            int widthS = width * 2;
+            int offX, offY, index, px, y;
+            int lineLength = width * 2;
 
-            for (yTrans = 0; yTrans < height; yTrans++)
+            for (y = 0; y < height; y++)
             {
-                for (xTrans = 0; xTrans < widthS; xTrans += 2)
+                for (px = 0; px < lineLength; px += 2)
                 {
-                    index = yTrans * widthS + xTrans;
-                    int xItrans = xTrans / 2;
-                    offX = offset - (xItrans % offset);
+                    index = y * lineLength + px;
+                    int x = px / 2;
+                    offX = offset - (x % offset);
                     // With grid on, the first column of each block stores minus its own x. This
                     // makes it sample column 0, which draws the grid lines.
                     if (grid && offX == offset)
-                        offsetBuffer[index] = (short)(-xItrans);
-                    else if (xItrans + offX > 0 && xItrans + offX < width) offsetBuffer[index] = (short)offX;
+                        offsetBuffer[index] = (short)(-x);
+                    else if (x + offX > 0 && x + offX < width) offsetBuffer[index] = (short)offX;
                     else offsetBuffer[index] = 0;
 
-                    offY = offset - (yTrans % offset);
+                    offY = offset - (y % offset);
                     if (grid && offY == offset)
-                        offsetBuffer[index + 1] = (short)(-yTrans);
-                    else if (yTrans + offY > 0 && yTrans + offY < height) offsetBuffer[index + 1] = (short)offY;
+                        offsetBuffer[index + 1] = (short)(-y);
+                    else if (y + offY > 0 && y + offY < height) offsetBuffer[index + 1] = (short)offY;
                     else offsetBuffer[index + 1] = 0;
                 }
             }
