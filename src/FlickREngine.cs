@@ -83,11 +83,11 @@ namespace CameraFX {
 			try{
 				HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result);
 				using(var streamReader = new StreamReader(response.GetResponseStream())){
-					String xmlStr = streamReader.ReadToEnd().Trim();
-					JObject xmlParsed = JObject.Parse (xmlStr);
+					String respStr = streamReader.ReadToEnd().Trim();
+					JObject respParsed = JObject.Parse (respStr);
 					// Any failure here, including a reply without user.id, drops into the catch
 					// and starts a full new sign-in.
-					m_userId = (string)xmlParsed["user"] ["id"];
+					m_userId = (string)respParsed["user"] ["id"];
 				}
 				_TockenChecked(true);
 			}
@@ -139,7 +139,6 @@ namespace CameraFX {
 					// every offset below.
 					respStr = respStr.Substring("oauth_callback_confirmed=true&".Length);
 					int index = respStr.IndexOf("&");
-					int index2 = respStr.Substring(index+1).IndexOf("&");
 					// After the cut the text reads "oauth_token=T&oauth_token_secret=S"; the token
 					// runs from position 12 up to the first '&', e.g.
 					// "oauth_token=ab&oauth_token_secret=cd" gives index 14 and token "ab".
@@ -186,7 +185,7 @@ namespace CameraFX {
 			try{
 				HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result);
 				using(var streamReader = new StreamReader(response.GetResponseStream())){
-					String xmlStr = streamReader.ReadToEnd().Trim();
+					String verifier = streamReader.ReadToEnd().Trim();
 
 					OAuthHelper helper = new OAuthHelper();
 					helper.method = "POST";
@@ -198,7 +197,7 @@ namespace CameraFX {
 					helper.addElement("oauth_signature_method", "HMAC-SHA1");
 					helper.addTimestamp("oauth_timestamp");
 					helper.addElement("oauth_token", m_otoken);
-					helper.addElement("oauth_verifier", xmlStr);
+					helper.addElement("oauth_verifier", verifier);
 					helper.addElement("oauth_version", "1.0");
 					// Signed with the request-token secret from PrepareWebAuthenticateCB, so that
 					// step must have run on this instance.
@@ -244,9 +243,9 @@ namespace CameraFX {
 					// which the -1 in the length makes up for.
 					m_secret			= respStr.Substring(index+"&oauth_token_secret=".Length, index2-(index+"&oauth_token_secret=".Length-1));
 					// The value starts right after "&user_nsid=" and is URL-decoded.
-					int tmp2			= respStr.IndexOf("&user_nsid=")+"&user_nsid=".Length;
-					int tmp3			= respStr.IndexOf("&username=");
-					m_userId = HttpUtility.UrlDecode(respStr.Substring(tmp2, tmp3-tmp2));
+					int nsidStart			= respStr.IndexOf("&user_nsid=")+"&user_nsid=".Length;
+					int nsidEnd			= respStr.IndexOf("&username=");
+					m_userId = HttpUtility.UrlDecode(respStr.Substring(nsidStart, nsidEnd-nsidStart));
 				}
 				// Runs flickr.test.login again with the new token, so _TockenChecked(true) is only
 				// reported once a signed call has succeeded and m_userId comes from that reply.
@@ -307,8 +306,8 @@ namespace CameraFX {
 					String respStr = streamReader.ReadToEnd().Trim();
 					JObject respParsed = JObject.Parse (respStr);
 					IEnumerable<JToken> respChildren = respParsed ["photosets"] ["photoset"].Children ();
-					foreach( JToken Iter1 in respChildren){
-						m_albumList.Add( new StringTupple( (string)Iter1["title"] ["_content"], (string)Iter1["id"] ));
+					foreach( JToken photoset in respChildren){
+						m_albumList.Add( new StringTupple( (string)photoset["title"] ["_content"], (string)photoset["id"] ));
 					}
 				}
 				_AlbumListLoaded(true);
@@ -421,18 +420,18 @@ namespace CameraFX {
 				_UploadProgress (true, m_memStream.Length, 0);
 
 				byte[] readBuffer = new byte[4096];
-				int oldBlockLen = 0;
-				int oldBlockRead = 0;
-				while ((oldBlockLen = m_memStream.Read (readBuffer, 0, readBuffer.Length)) != 0 )
+				int read = 0;
+				int totalBytes = 0;
+				while ((read = m_memStream.Read (readBuffer, 0, readBuffer.Length)) != 0 )
 				{
-					oldBlockRead += oldBlockLen;
+					totalBytes += read;
 
 					// a real progress cannot be evaluated for such small chuncks, but at least do "fake" progress...
-					_UploadProgress (false, m_memStream.Length, oldBlockRead);
+					_UploadProgress (false, m_memStream.Length, totalBytes);
 					// Sleep briefly between 4 KB chunks so that progress updates have time to
 					// show.
 					Thread.Sleep(1);
-					stream.Write(readBuffer, 0, oldBlockLen);    // write
+					stream.Write(readBuffer, 0, read);    // write
 				}
 
 				m_memStream.Close ();
@@ -462,9 +461,9 @@ namespace CameraFX {
 						// The reply is read as XML text even though json was asked for; if
 						// <photoid> is not there, Substring throws and the upload is reported as
 						// failed.
-						int tmp3			= respStr.IndexOf("<photoid>")+"<photoid>".Length;
-						int tmp4			= respStr.IndexOf ("</photoid>");
-						m_tmp_photoid = respStr.Substring(tmp3, tmp4-tmp3).Trim();
+						int idStart			= respStr.IndexOf("<photoid>")+"<photoid>".Length;
+						int idEnd			= respStr.IndexOf ("</photoid>");
+						m_tmp_photoid = respStr.Substring(idStart, idEnd-idStart).Trim();
 
 						m_albumId = m_albumId.Trim ();
 
@@ -508,10 +507,10 @@ namespace CameraFX {
 				HttpWebRequest request = (HttpWebRequest)result.AsyncState;
 				Stream stream = request.EndGetRequestStream(result);
 
-				byte[] boundarybytes		= System.Text.Encoding.UTF8.GetBytes(String.Format("photo_id={0}&photoset_id={1}",
+				byte[] body		= System.Text.Encoding.UTF8.GetBytes(String.Format("photo_id={0}&photoset_id={1}",
 				                                                                               HttpUtility.UrlEncode(m_tmp_photoid),
 				                                                                               HttpUtility.UrlEncode(m_albumId)));
-				stream.Write(boundarybytes, 0, boundarybytes.Length);
+				stream.Write(body, 0, body.Length);
 				stream.Close();
 				request.BeginGetResponse(UploadPhotoAddToAlbumCB, request);
 			}
@@ -526,7 +525,7 @@ namespace CameraFX {
 				m_albumList = new List<StringTupple>();
 				HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result);
 				using(var streamReader = new StreamReader(response.GetResponseStream())){
-					String respStr = streamReader.ReadToEnd().Trim();
+					streamReader.ReadToEnd();
 					//<rsp stat="ok"/>
 				}
 				// The reply body is not checked, so any HTTP success counts as added to the album.
