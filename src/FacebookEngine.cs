@@ -321,7 +321,7 @@ namespace CameraFX {
                 HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(result);
 
                 using (var sr = new StreamReader(response.GetResponseStream())) {
-                    string json = sr.ReadToEnd().Trim();
+                    sr.ReadToEnd();
                 }
 
                 // The response body is read but not inspected; any successful HTTP response counts

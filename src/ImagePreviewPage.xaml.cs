@@ -29,7 +29,7 @@ namespace CameraFX
             mSavedPressed = false;
             if (MainPage.currentImage != null)
             {
-                imagePreview.Source = MainPage.currentImage as ImageSource;
+                imagePreview.Source = MainPage.currentImage;
             }
         }
 

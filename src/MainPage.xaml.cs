@@ -84,7 +84,7 @@ namespace CameraFX
             }
             else
             {
-                selEffectIdx = (int)0;
+                selEffectIdx = 0;
             }
 
 
@@ -94,7 +94,7 @@ namespace CameraFX
             }
             else
             {
-                selMaskIdx = (int)0;
+                selMaskIdx = 0;
             }
 
             if (settings.Contains("showOptions"))
@@ -167,7 +167,7 @@ namespace CameraFX
 
             // The stored index is used directly, so it must stay below the 36 effects listed
             // above. Reordering the list changes which effect a saved index selects.
-            effect = (EffectBasic)effects[selEffectIdx];
+            effect = effects[selEffectIdx];
             if(showOptions)
             {
                 effect.showOptions(this.LayoutRoot);
@@ -183,7 +183,7 @@ namespace CameraFX
             framesListbox.ItemsSource = masks;
 
             // The same applies to masks: a saved index must be below 4.
-            mask = (BasicMask)masks[selMaskIdx];
+            mask = masks[selMaskIdx];
             framesListbox.SelectedIndex = selMaskIdx;
 
             var phoneService = PhoneApplicationService.Current;
@@ -236,7 +236,6 @@ namespace CameraFX
                 // new camera on the next OnNavigatedTo.
                 cam = null;
                 c.Dispose();
-                c = null;
             }
             catch (Exception)
             {
@@ -617,7 +616,7 @@ namespace CameraFX
                                     {
                                         effect.hideOptions(this.LayoutRoot);
                                     }
-                                    effect = (EffectBasic)effects[selEffectIdx];
+                                    effect = effects[selEffectIdx];
                                     if (showOptions)
                                     {
                                         effect.showOptions(this.LayoutRoot);
@@ -693,7 +692,7 @@ namespace CameraFX
             {
                 selMaskIdx = 0;
             }
-            mask = (BasicMask)masks[selMaskIdx];
+            mask = masks[selMaskIdx];
 
 
             // A null MaskName marks the "None" entry, which clears the mask and loads no image.
@@ -858,12 +857,12 @@ namespace CameraFX
 
             if (listBoxSelection.ItemsSource == flashModes && flashModes != null)
             {
-                cam.FlashMode = ((FlashModeEntry)flashModes[listBoxSelection.SelectedIndex]).flashMode;
+                cam.FlashMode = flashModes[listBoxSelection.SelectedIndex].flashMode;
                 flashMode = cam.FlashMode;
             }
             else if (listBoxSelection.ItemsSource == resolutions && resolutions != null)
             {
-                camResolution = ((ResolutionEntry)resolutions[listBoxSelection.SelectedIndex]).resolution;
+                camResolution = resolutions[listBoxSelection.SelectedIndex].resolution;
 
                 // The pump has stopped after a capture, so choosing a resolution restarts the
                 // viewfinder.
@@ -897,7 +896,7 @@ namespace CameraFX
 
         private void ApplicationBarMenuItem_InfoClick(object sender, EventArgs e)
         {
-            var mBtn= MessageBox.Show("CameraFX 1.0 (C) by BelvoVo\n\nWeb: http://www.calterex.example\nEmail: office@calterex.example", "CameraFX", MessageBoxButton.OK);
+            MessageBox.Show("CameraFX 1.0 (C) by BelvoVo\n\nWeb: http://www.calterex.example\nEmail: office@calterex.example", "CameraFX", MessageBoxButton.OK);
         }
 
         private void effectListbox_Loaded(object sender, RoutedEventArgs e)

@@ -73,8 +73,7 @@ namespace CameraFX
         public static string getSid()
         {
             var random = new RNGCryptoServiceProvider();
-            int b = 100;
-            byte[] data = new byte[b];
+            byte[] data = new byte[100];
             random.GetBytes(data);
             random.Dispose();
 
@@ -87,14 +86,14 @@ namespace CameraFX
 
         public static String ByteToString(byte[] buffer)
         {
-            StringBuilder MD5String = new StringBuilder();
+            StringBuilder encoded = new StringBuilder();
             foreach (byte b in buffer)
             {
                 // No zero padding: {0x0A, 0xFF} gives "%a%ff", so the output length varies with
                 // the byte values.
-                MD5String.AppendFormat("%{0:x}", b);
+                encoded.AppendFormat("%{0:x}", b);
             }
-            return MD5String.ToString();
+            return encoded.ToString();
         }
 
         //for converting a string into an array of 8 bit ASCII code bytes

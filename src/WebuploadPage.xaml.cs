@@ -381,7 +381,7 @@ namespace CameraFX
                     textBlockProgress.Visibility = System.Windows.Visibility.Collapsed;
                     if (result == false)
                     {
-                        MessageBoxResult msg = MessageBox.Show("Error while uploading photo!", "Error", MessageBoxButton.OK);
+                        MessageBox.Show("Error while uploading photo!", "Error", MessageBoxButton.OK);
                     }
                     startView();
                 });            
