@@ -146,8 +146,6 @@ namespace CameraFX
         {
             int w = this.width;
             int h = this.height;
-            int halfWidth = w / 2;
-            int halfHeight = h / 2;
 
             int x, y, index;
             int i, j;

@@ -128,7 +128,6 @@ namespace CameraFX
             double wave_y;
             double x2, y2;
             double sine, cosine;
-            int n;
             int x, y, pos;
 
             // Two shorts per pixel, so each row spans width*2 entries and x advances by 2. _x is
